@@ -14,36 +14,37 @@ namespace DigitalSignature
     class Rutoken
     {
         private static readonly string _rtpkcs11LibPath = Path.Combine(Environment.SystemDirectory, "rtpkcs11.dll");        
-        private static readonly List<ObjectAttribute> certtificateFilter = new List<ObjectAttribute>
+        private static readonly Pkcs11InteropFactories _factories = new Pkcs11InteropFactories();
+        private static readonly List<IObjectAttribute> certtificateFilter = new List<IObjectAttribute>
         {
-            new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE),
-            new ObjectAttribute(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509)
+            _factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE),
+            _factories.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509)
         };
 
-        private static readonly List<ObjectAttribute> privateKeyFilter = new List<ObjectAttribute>
+        private static readonly List<IObjectAttribute> privateKeyFilter = new List<IObjectAttribute>
         {
-            new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY)
+            _factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY)
         };
         
         private byte[] _pinCode;
-        private Pkcs11 _pkcs11;
+        private IPkcs11Library _pkcs11;
 
         public Rutoken()
         {
             if (File.Exists(_rtpkcs11LibPath))
             {
-                _pkcs11 = new Pkcs11(_rtpkcs11LibPath, AppType.MultiThreaded);
+                _pkcs11 = _factories.Pkcs11LibraryFactory.LoadPkcs11Library(_factories, _rtpkcs11LibPath, AppType.MultiThreaded);
             }
         }
 
-        private Slot GetSlot()
+        private ISlot GetSlot()
         {
             if (_pkcs11 == null)
             {
                 return null;
             }
             var slots = _pkcs11.GetSlotList(SlotsType.WithTokenPresent);
-            Slot slot = null;
+            ISlot slot = null;
             if (slots.Count > 1)
             {
                 throw new TokenException("Не поддерживается работа с несколькими токен устройствами.");
@@ -55,7 +56,7 @@ namespace DigitalSignature
             return slot;
         }
 
-        private void Login(Session session)
+        private void Login(ISession session)
         {
             if (NeedAuthorize())
             {
@@ -72,7 +73,7 @@ namespace DigitalSignature
             }
             var slot = GetSlot();
             var needAuthorize = _pinCode == null && slot != null;
-            _pkcs11.WaitForSlotEvent(WaitType.NoWait, out bool isEvent, out ulong slotId);
+            _pkcs11.WaitForSlotEvent(WaitType.NonBlocking, out bool isEvent, out ulong slotId);
             if (isEvent)
             {
                 if (slot != null)
@@ -161,7 +162,7 @@ namespace DigitalSignature
                 Login(session);
                 UnicodeEncoding _encoder = new UnicodeEncoding();
                 byte[] item = _encoder.GetBytes("test data");
-                var mechanism = new Mechanism(CKM.CKM_RSA_PKCS);
+                var mechanism = _factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS);
                 var sha = SHA256.Create();
                 var objects = session.FindAllObjects(privateKeyFilter);
                 foreach (var key in objects)
