@@ -371,7 +371,7 @@ namespace CSPServer
         {
             Process process = Process.GetCurrentProcess();
             bool instanceVariable;
-            string mutexName = process.ProcessName + WindowsIdentity.GetCurrent().User.AccountDomainSid;
+            string mutexName = process.ProcessName + Environment.UserDomainName;
             _instanceMutex = new Mutex(true, mutexName, out instanceVariable);
 
             return instanceVariable;
