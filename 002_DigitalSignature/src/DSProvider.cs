@@ -46,7 +46,7 @@ namespace DigitalSignature
             X509Certificate2Collection certificates;
             var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.OpenExistingOnly);
-            certificates = store.Certificates;
+            certificates = new X509Certificate2Collection(store.Certificates);
             var rutokenCertificates = _rutoken.GetCertificattes();
             foreach (var x509Certificate in rutokenCertificates)
             {
@@ -162,11 +162,18 @@ namespace DigitalSignature
             if (certificate.PrivateKey is RSACryptoServiceProvider)
             {
                 var privateKey = (RSACryptoServiceProvider)certificate.PrivateKey;
-                CspParameters cspParameters = new CspParameters();
-                cspParameters.KeyContainerName = privateKey.CspKeyContainerInfo.KeyContainerName;
-                var rsaProvider = new RSACryptoServiceProvider(cspParameters);
-                rsaProvider.PersistKeyInCsp = true;
-                signature = rsaProvider.SignData(data, CryptoConfig.MapNameToOID(_hashAlgorithm));
+                if (string.IsNullOrEmpty(privateKey.CspKeyContainerInfo.KeyContainerName))
+                {
+                    signature = privateKey.SignData(data, CryptoConfig.MapNameToOID(_hashAlgorithm));
+                }
+                else
+                {
+                    CspParameters cspParameters = new CspParameters();
+                    cspParameters.KeyContainerName = privateKey.CspKeyContainerInfo.KeyContainerName;
+                    var rsaProvider = new RSACryptoServiceProvider(cspParameters);
+                    rsaProvider.PersistKeyInCsp = true;
+                    signature = rsaProvider.SignData(data, CryptoConfig.MapNameToOID(_hashAlgorithm));
+                }
             }
             else if (CryptoPro.isGost3410(certificate.PrivateKey))
             {
