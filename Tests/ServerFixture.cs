@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using Xunit;
 
@@ -16,6 +17,7 @@ namespace Tests
     {
         public readonly string Home = Path.Combine(Path.GetTempPath(), "csp-" + Guid.NewGuid().ToString("N"));
         public readonly int Port;
+        public readonly X509Certificate2 StoreCertificate;
         private readonly Process _server;
 
         public ServerFixture()
@@ -29,6 +31,13 @@ namespace Tests
             File.WriteAllText(Path.Combine(registryKey, "values.xml"),
                 $"<values><value name=\"port\" type=\"string\">{Port}</value></values>");
 
+            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout store.key -out store.pem -days 30 -subj /CN=Store");
+            Run("openssl", "x509 -in store.pem -outform der -out store.cer");
+            Run("openssl", "pkcs12 -export -legacy -passout pass:test -in store.pem -inkey store.key -out store.pfx");
+            Run("certmgr", "-add -c My store.cer");
+            Run("certmgr", "-importKey -c -p test My store.pfx");
+            StoreCertificate = new X509Certificate2(Path.Combine(Home, "store.cer"));
+
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CSPServer.exe") + "\"") { UseShellExecute = false, WorkingDirectory = Home };
             start.EnvironmentVariables["HOME"] = Home;
             _server = Process.Start(start);
@@ -36,6 +45,18 @@ namespace Tests
             {
                 Assert.True(i < 120 && !_server.HasExited, "CSPServer did not start");
                 Thread.Sleep(500);
+            }
+        }
+
+        private void Run(string program, string arguments)
+        {
+            var start = new ProcessStartInfo(program, arguments) { UseShellExecute = false, WorkingDirectory = Home, RedirectStandardOutput = true };
+            start.EnvironmentVariables["HOME"] = Home;
+            using (var process = Process.Start(start))
+            {
+                process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                Assert.True(process.ExitCode == 0, program + " " + arguments);
             }
         }
 
@@ -69,6 +90,16 @@ namespace Tests
         {
             var (status, body) = Send("POST", JObject.FromObject(request).ToString(), origin);
             return (status, JToken.Parse(body));
+        }
+
+        /// <summary>
+        /// POST that must succeed; its answer.
+        /// </summary>
+        public JToken Call(object request)
+        {
+            var (status, body) = Post(request);
+            Assert.True(status == 200, body.ToString());
+            return body;
         }
 
         /// <summary>
