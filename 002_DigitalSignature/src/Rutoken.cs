@@ -5,6 +5,7 @@ using RutokenPkcs11Interop.HighLevelAPI;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -26,6 +27,9 @@ namespace DigitalSignature
             _factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY)
         };
         
+        // DER prefix of a SHA-256 DigestInfo: CKM_RSA_PKCS signs it with the digest, as PKCS#1 v1.5 verification expects
+        private static readonly byte[] _sha256DigestInfo = { 0x30, 0x31, 0x30, 0x0d, 0x06, 0x09, 0x60, 0x86, 0x48, 0x01, 0x65, 0x03, 0x04, 0x02, 0x01, 0x05, 0x00, 0x04, 0x20 };
+
         private byte[] _pinCode;
         private IPkcs11Library _pkcs11;
 
@@ -167,13 +171,13 @@ namespace DigitalSignature
                 var objects = session.FindAllObjects(privateKeyFilter);
                 foreach (var key in objects)
                 {
-                    byte[] digest = sha.ComputeHash(item);
+                    byte[] digest = _sha256DigestInfo.Concat(sha.ComputeHash(item)).ToArray();
                     byte[] signature = session.Sign(mechanism, key, digest);
                     var rsa = (RSACryptoServiceProvider)x509Certificate.PublicKey.Key;
                     var signedHashResult = rsa.VerifyData(item, CryptoConfig.MapNameToOID("SHA256"), signature);
                     if (signedHashResult)
                     {
-                        var hash = sha.ComputeHash(data);
+                        var hash = _sha256DigestInfo.Concat(sha.ComputeHash(data)).ToArray();
                         signedData = session.Sign(mechanism, key, hash);
                         break;
                     }
