@@ -2,6 +2,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
@@ -18,6 +19,8 @@ namespace Tests
         public readonly string Home = Path.Combine(Path.GetTempPath(), "csp-" + Guid.NewGuid().ToString("N"));
         public readonly int Port;
         public readonly X509Certificate2 StoreCertificate;
+        public readonly X509Certificate2 TokenCertificate;
+        public const string TokenPin = "1234";
         private readonly Process _server;
 
         public ServerFixture()
@@ -31,15 +34,24 @@ namespace Tests
             File.WriteAllText(Path.Combine(registryKey, "values.xml"),
                 $"<values><value name=\"port\" type=\"string\">{Port}</value></values>");
 
-            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout store.key -out store.pem -days 30 -subj /CN=Store");
-            Run("openssl", "x509 -in store.pem -outform der -out store.cer");
+            StoreCertificate = MakeCertificate("store");
             Run("openssl", "pkcs12 -export -legacy -passout pass:test -in store.pem -inkey store.key -out store.pfx");
             Run("certmgr", "-add -c My store.cer");
             Run("certmgr", "-importKey -c -p test My store.pfx");
-            StoreCertificate = new X509Certificate2(Path.Combine(Home, "store.cer"));
+
+            File.WriteAllText(Path.Combine(Home, "softhsm2.conf"), $"directories.tokendir = {Home}/tokens\n");
+            Directory.CreateDirectory(Path.Combine(Home, "tokens"));
+            Run("softhsm2-util", $"--init-token --free --label test --so-pin 87654321 --pin {TokenPin}");
+            TokenCertificate = MakeCertificate("token");
+            Run("openssl", "pkey -in token.key -outform der -out token.der");
+            Run("pkcs11-tool", $"--module /usr/lib/softhsm/libsofthsm2.so --login --pin {TokenPin} --write-object token.der --type privkey --id 01");
+            Run("pkcs11-tool", $"--module /usr/lib/softhsm/libsofthsm2.so --login --pin {TokenPin} --write-object token.cer --type cert --id 01");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "token", "rtpkcs11.dll"), Path.Combine(Home, "rtpkcs11.dll"));
 
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CSPServer.exe") + "\"") { UseShellExecute = false, WorkingDirectory = Home };
             start.EnvironmentVariables["HOME"] = Home;
+            start.EnvironmentVariables["SOFTHSM2_CONF"] = Path.Combine(Home, "softhsm2.conf");
+            start.EnvironmentVariables["LD_LIBRARY_PATH"] = ".";
             _server = Process.Start(start);
             for (var i = 0; Send("OPTIONS", null, null).Status != 200; i++)
             {
@@ -48,15 +60,36 @@ namespace Tests
             }
         }
 
-        private void Run(string program, string arguments)
+        /// <summary>
+        /// Makes the RSA key name.key and its self-signed certificate name.pem, name.cer.
+        /// </summary>
+        private X509Certificate2 MakeCertificate(string name)
+        {
+            // Mono's key store loads no key with a part shorter than its full length (a leading zero byte): make another.
+            int[] lengths;
+            do
+            {
+                Run("openssl", $"genrsa -traditional -out {name}.key 2048");
+                lengths = Run("openssl", $"asn1parse -in {name}.key").Split('\n').Where(line => line.Contains("INTEGER"))
+                    .Select(line => line.Substring(line.LastIndexOf(':') + 1).Trim().Length).ToArray();
+            }
+            while (lengths[3] != lengths[1] || lengths.Skip(4).Any(length => length != lengths[1] / 2));
+            Run("openssl", $"req -x509 -key {name}.key -out {name}.pem -days 30 -subj /CN={name}");
+            Run("openssl", $"x509 -in {name}.pem -outform der -out {name}.cer");
+            return new X509Certificate2(Path.Combine(Home, name + ".cer"));
+        }
+
+        private string Run(string program, string arguments)
         {
             var start = new ProcessStartInfo(program, arguments) { UseShellExecute = false, WorkingDirectory = Home, RedirectStandardOutput = true };
             start.EnvironmentVariables["HOME"] = Home;
+            start.EnvironmentVariables["SOFTHSM2_CONF"] = Path.Combine(Home, "softhsm2.conf");
             using (var process = Process.Start(start))
             {
-                process.StandardOutput.ReadToEnd();
+                var output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 Assert.True(process.ExitCode == 0, program + " " + arguments);
+                return output;
             }
         }
 
@@ -89,7 +122,7 @@ namespace Tests
         public (int Status, JToken Body) Post(object request, string origin = null)
         {
             var (status, body) = Send("POST", JObject.FromObject(request).ToString(), origin);
-            return (status, JToken.Parse(body));
+            return (status, body == "" ? null : JToken.Parse(body));
         }
 
         /// <summary>
@@ -98,7 +131,7 @@ namespace Tests
         public JToken Call(object request)
         {
             var (status, body) = Post(request);
-            Assert.True(status == 200, body.ToString());
+            Assert.True(status == 200, body?.ToString());
             return body;
         }
 

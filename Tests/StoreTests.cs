@@ -48,7 +48,7 @@ namespace Tests
             Assert.Single(found);
             foreach (var info in new[] { all.Single(c => (string)c["thumbprint"] == _certificate.Thumbprint), found[0] })
             {
-                Assert.Equal("CN=Store", (string)info["subject"]);
+                Assert.Equal("CN=store", (string)info["subject"]);
                 Assert.Equal(Convert.ToBase64String(_certificate.RawData), (string)info["rawData"]);
                 Assert.Equal(_certificate.NotBefore, (DateTime)info["notBefore"]);
                 Assert.Equal(_certificate.NotAfter, (DateTime)info["notAfter"]);
