@@ -21,6 +21,7 @@ namespace Tests
         public readonly X509Certificate2 StoreCertificate;
         public readonly X509Certificate2 TokenCertificate;
         public const string TokenPin = "1234";
+        public const string AllowedOrigin = "http://allowed.test";
         private readonly Process _server;
 
         public ServerFixture()
@@ -48,6 +49,8 @@ namespace Tests
             Run("pkcs11-tool", $"--module /usr/lib/softhsm/libsofthsm2.so --login --pin {TokenPin} --write-object token.cer --type cert --id 01");
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "token", "rtpkcs11.dll"), Path.Combine(Home, "rtpkcs11.dll"));
 
+            var config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CSPServer.exe.config");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("</ArrayOfString>", $"<string>{AllowedOrigin}</string></ArrayOfString>"));
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CSPServer.exe") + "\"") { UseShellExecute = false, WorkingDirectory = Home };
             start.EnvironmentVariables["HOME"] = Home;
             start.EnvironmentVariables["SOFTHSM2_CONF"] = Path.Combine(Home, "softhsm2.conf");

@@ -68,10 +68,18 @@ namespace Tests
         }
 
         [Fact]
-        public void CmsSignatureVerifies()
+        public void CmsSignatureVerifiesOnlyWithTheSignersCertificate()
         {
             var signature = Sign(new { text = "text", signType = "cms" });
             Assert.True(Verify(signature, new { text = "text", signType = "cms" }));
+            Assert.False(_server.Call(new
+            {
+                type = "verify",
+                signature,
+                certificateRawData = Convert.ToBase64String(_server.TokenCertificate.RawData),
+                text = "text",
+                signType = "cms"
+            }).Value<bool>());
         }
 
         [Fact]

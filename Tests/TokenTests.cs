@@ -39,6 +39,7 @@ namespace Tests
             var needAuthorize = new { type = "needAuthorize", thumbprint = _certificate.Thumbprint };
             var sign = new { type = "sign", thumbprint = _certificate.Thumbprint, text = "text" };
             Assert.True(_server.Call(needAuthorize).Value<bool>());
+            Assert.False(_server.Call(new { type = "needAuthorize", thumbprint = _server.StoreCertificate.Thumbprint }).Value<bool>());
             var (status, error) = _server.Post(sign);
             Assert.Equal(500, status);
             Assert.Equal("Требуется ввод PIN.", ServerFixture.Message(error));
