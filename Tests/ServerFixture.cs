@@ -56,10 +56,18 @@ namespace Tests
             start.EnvironmentVariables["SOFTHSM2_CONF"] = Path.Combine(Home, "softhsm2.conf");
             start.EnvironmentVariables["LD_LIBRARY_PATH"] = ".";
             _server = Process.Start(start);
-            for (var i = 0; Send("OPTIONS", null, null).Status != 200; i++)
+            for (var i = 0; ; i++)
             {
-                Assert.True(i < 120 && !_server.HasExited, "CSPServer did not start");
-                Thread.Sleep(500);
+                try
+                {
+                    Send("OPTIONS", null).Close();
+                    break;
+                }
+                catch (WebException)
+                {
+                    Assert.True(i < 120 && !_server.HasExited, "CSPServer did not start");
+                    Thread.Sleep(500);
+                }
             }
         }
 
@@ -96,7 +104,7 @@ namespace Tests
             }
         }
 
-        public (int Status, string Body) Send(string method, string json, string origin)
+        public HttpWebResponse Send(string method, string json, string origin = null)
         {
             var request = (HttpWebRequest)WebRequest.Create($"http://localhost:{Port}/");
             request.Method = method;
@@ -107,15 +115,11 @@ namespace Tests
                 if (json != null)
                     using (var writer = new StreamWriter(request.GetRequestStream()))
                         writer.Write(json);
-                return Read((HttpWebResponse)request.GetResponse());
+                return (HttpWebResponse)request.GetResponse();
             }
             catch (WebException ex) when (ex.Response != null)
             {
-                return Read((HttpWebResponse)ex.Response);
-            }
-            catch (WebException)
-            {
-                return (0, null);
+                return (HttpWebResponse)ex.Response;
             }
         }
 
@@ -124,8 +128,12 @@ namespace Tests
         /// </summary>
         public (int Status, JToken Body) Post(object request, string origin = null)
         {
-            var (status, body) = Send("POST", JObject.FromObject(request).ToString(), origin);
-            return (status, body == "" ? null : JToken.Parse(body));
+            using (var response = Send("POST", JObject.FromObject(request).ToString(), origin))
+            using (var reader = new StreamReader(response.GetResponseStream()))
+            {
+                var body = reader.ReadToEnd();
+                return ((int)response.StatusCode, body == "" ? null : JToken.Parse(body));
+            }
         }
 
         /// <summary>
@@ -144,13 +152,6 @@ namespace Tests
         public static string Message(JToken error)
         {
             return ((JObject)error).GetValue("message", StringComparison.OrdinalIgnoreCase).Value<string>();
-        }
-
-        private static (int, string) Read(HttpWebResponse response)
-        {
-            using (response)
-            using (var reader = new StreamReader(response.GetResponseStream()))
-                return ((int)response.StatusCode, reader.ReadToEnd());
         }
 
         public void Dispose()

@@ -1,8 +1,6 @@
 using CSPServer;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net;
 using System.Windows.Forms;
 using Xunit;
 
@@ -21,9 +19,7 @@ namespace Tests
         [Fact]
         public void OptionsAnswersThePreflightHeadersOnTheRegistryPort()
         {
-            var request = (HttpWebRequest)WebRequest.Create($"http://localhost:{_server.Port}/");
-            request.Method = "OPTIONS";
-            using (var response = request.GetResponse())
+            using (var response = _server.Send("OPTIONS", null))
             {
                 Assert.Equal("Content-Type", response.Headers["Access-Control-Allow-Headers"]);
                 Assert.Equal("POST", response.Headers["Access-Control-Allow-Methods"]);
@@ -33,14 +29,11 @@ namespace Tests
         [Fact]
         public void OriginInAvailableDomainsGetsItsCorsHeader()
         {
-            var request = (HttpWebRequest)WebRequest.Create($"http://localhost:{_server.Port}/");
-            request.Method = "POST";
-            request.Headers["Origin"] = ServerFixture.AllowedOrigin;
-            using (var writer = new StreamWriter(request.GetRequestStream()))
-                writer.Write("{\"type\":\"x\"}");
-            var response = (HttpWebResponse)Assert.Throws<WebException>(() => request.GetResponse()).Response;
-            Assert.Equal(400, (int)response.StatusCode);
-            Assert.Equal(ServerFixture.AllowedOrigin, response.Headers["Access-Control-Allow-Origin"]);
+            using (var response = _server.Send("POST", "{\"type\":\"x\"}", ServerFixture.AllowedOrigin))
+            {
+                Assert.Equal(400, (int)response.StatusCode);
+                Assert.Equal(ServerFixture.AllowedOrigin, response.Headers["Access-Control-Allow-Origin"]);
+            }
         }
 
         [Fact]
