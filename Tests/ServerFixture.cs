@@ -147,6 +147,18 @@ namespace Tests
         }
 
         /// <summary>
+        /// The verify job for the signature of the data (text or dataBase64, signType, signDate) with the certificate.
+        /// </summary>
+        public bool Verify(X509Certificate2 certificate, string signature, object data)
+        {
+            var request = JObject.FromObject(data);
+            request["type"] = "verify";
+            request["signature"] = signature;
+            request["certificateRawData"] = Convert.ToBase64String(certificate.RawData);
+            return Call(request).Value<bool>();
+        }
+
+        /// <summary>
         /// The message of an exception that the server sent as JSON.
         /// </summary>
         public static string Message(JToken error)

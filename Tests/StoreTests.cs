@@ -33,11 +33,7 @@ namespace Tests
 
         private bool Verify(string signature, object data)
         {
-            var request = JObject.FromObject(data);
-            request["type"] = "verify";
-            request["signature"] = signature;
-            request["certificateRawData"] = Convert.ToBase64String(_certificate.RawData);
-            return _server.Call(request).Value<bool>();
+            return _server.Verify(_certificate, signature, data);
         }
 
         [Fact]
@@ -72,14 +68,7 @@ namespace Tests
         {
             var signature = Sign(new { text = "text", signType = "cms" });
             Assert.True(Verify(signature, new { text = "text", signType = "cms" }));
-            Assert.False(_server.Call(new
-            {
-                type = "verify",
-                signature,
-                certificateRawData = Convert.ToBase64String(_server.TokenCertificate.RawData),
-                text = "text",
-                signType = "cms"
-            }).Value<bool>());
+            Assert.False(_server.Verify(_server.TokenCertificate, signature, new { text = "text", signType = "cms" }));
         }
 
         [Fact]

@@ -51,13 +51,7 @@ namespace Tests
             Assert.False(_server.Call(needAuthorize).Value<bool>());
 
             var signature = _server.Call(sign).Value<string>();
-            Assert.True(_server.Call(new
-            {
-                type = "verify",
-                signature,
-                certificateRawData = Convert.ToBase64String(_certificate.RawData),
-                text = "text"
-            }).Value<bool>());
+            Assert.True(_server.Verify(_certificate, signature, new { text = "text" }));
         }
     }
 }
