@@ -64,11 +64,16 @@ namespace Tests
         }
 
         [Fact]
-        public void CmsSignatureVerifiesOnlyWithTheSignersCertificate()
+        public void CmsSignatureVerifiesWithTheSignersCertificateOrWithNone()
         {
             var signature = Sign(new { text = "text", signType = "cms" });
             Assert.True(Verify(signature, new { text = "text", signType = "cms" }));
             Assert.False(_server.Verify(_server.TokenCertificate, signature, new { text = "text", signType = "cms" }));
+
+            Assert.True(_server.Call(new { type = "verify", signature, certificateRawData = (string)null, text = "text", signType = "cms" }).Value<bool>());
+            var data = Convert.ToBase64String(Encoding.Unicode.GetBytes("text"));
+            var signDate = DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss");
+            Assert.True(_server.Call(new { type = "verify", signature, certificateRawData = (string)null, dataBase64 = data, signType = "cms", signDate }).Value<bool>());
         }
 
         [Fact]

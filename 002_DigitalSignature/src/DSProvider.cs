@@ -213,7 +213,10 @@ namespace DigitalSignature
             {
                 var encoder = new UnicodeEncoding();
                 data = encoder.GetBytes(strData);
-                certificate = new X509Certificate2(Convert.FromBase64String(certificateRawData));
+                if (!string.IsNullOrEmpty(certificateRawData))
+                {
+                    certificate = new X509Certificate2(Convert.FromBase64String(certificateRawData));
+                }
             }
             if (certificate == null && !string.IsNullOrEmpty(certificateRawData))
             {
@@ -236,7 +239,7 @@ namespace DigitalSignature
             {
                 throw new NotSupportedException("Сертификат не поддерживается");
             }
-            if (!string.IsNullOrEmpty(signDateStr))
+            if (certificate != null && !string.IsNullOrEmpty(signDateStr))
             {
                 var signDate = DateTime.ParseExact(signDateStr, "dd.MM.yyyy HH:mm:ss", null);
                 if (signDate < certificate.NotBefore || signDate > certificate.NotAfter)
