@@ -46,7 +46,7 @@ namespace Tests
 
             (status, error) = _server.Post(new { type = "authorize", pin = Pin("0000") });
             Assert.Equal(500, status);
-            Assert.Equal("Некорректный PIN.", ServerFixture.Message(error));
+            Assert.Equal("Неверный PIN.", ServerFixture.Message(error));
             _server.Call(new { type = "authorize", pin = Pin(ServerFixture.TokenPin) });
             Assert.False(_server.Call(needAuthorize).Value<bool>());
 

@@ -107,7 +107,7 @@ namespace DigitalSignature
                     }
                     catch (Pkcs11Exception ex)
                     {
-                        if (ex.Method == "C_Login" && ex.RV == CKR.CKR_ARGUMENTS_BAD)
+                        if (ex.Method == "C_Login" && ex.RV == CKR.CKR_PIN_INCORRECT)
                         {
                             var tokenInfo = slot.GetTokenInfoExtended();
                             throw new WrongPinException(tokenInfo.UserRetryCountLeft);
@@ -116,7 +116,7 @@ namespace DigitalSignature
                         {
                             throw new UserPinLockedException();
                         }
-                        else if (ex.Method == "C_Login" && ex.RV == CKR.CKR_PIN_INCORRECT)
+                        else if (ex.Method == "C_Login" && ex.RV == CKR.CKR_ARGUMENTS_BAD)
                         {
                             throw new IncorrectPinException();
                         }
