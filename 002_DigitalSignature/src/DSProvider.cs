@@ -46,21 +46,27 @@ namespace DigitalSignature
             X509Certificate2Collection certificates;
             var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.OpenExistingOnly);
-            certificates = new X509Certificate2Collection(store.Certificates);
-            var rutokenCertificates = _rutoken.GetCertificattes();
-            foreach (var x509Certificate in rutokenCertificates)
+            try
             {
-                var foundCertificates = certificates.Find(X509FindType.FindByThumbprint, x509Certificate.Thumbprint, false);
-                if (foundCertificates.Count < 1)
+                certificates = new X509Certificate2Collection(store.Certificates);
+                var rutokenCertificates = _rutoken.GetCertificattes();
+                foreach (var x509Certificate in rutokenCertificates)
                 {
-                    certificates.Add(x509Certificate);
+                    var foundCertificates = certificates.Find(X509FindType.FindByThumbprint, x509Certificate.Thumbprint, false);
+                    if (foundCertificates.Count < 1)
+                    {
+                        certificates.Add(x509Certificate);
+                    }
+                }
+                if (filterType.HasValue)
+                {
+                    certificates = certificates.Find(filterType.Value, filterValue, false);
                 }
             }
-            if (filterType.HasValue)
+            finally
             {
-                certificates = certificates.Find(filterType.Value, filterValue, false);
+                store.Close();
             }
-            store.Close();
             return certificates;
         }
 
