@@ -370,11 +370,11 @@ namespace CSPServer
         private static bool CheckInstance()
         {
             Process process = Process.GetCurrentProcess();
-            bool instanceVariable;
+            bool createdNew;
             string mutexName = process.ProcessName + Environment.UserDomainName;
-            _instanceMutex = new Mutex(true, mutexName, out instanceVariable);
+            _instanceMutex = new Mutex(true, mutexName, out createdNew);
 
-            return instanceVariable;
+            return createdNew;
         }
     }
 }

@@ -49,7 +49,7 @@ namespace DigitalSignature
             try
             {
                 certificates = new X509Certificate2Collection(store.Certificates);
-                var rutokenCertificates = _rutoken.GetCertificattes();
+                var rutokenCertificates = _rutoken.GetCertificates();
                 foreach (var x509Certificate in rutokenCertificates)
                 {
                     var foundCertificates = certificates.Find(X509FindType.FindByThumbprint, x509Certificate.Thumbprint, false);

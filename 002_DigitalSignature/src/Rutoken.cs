@@ -16,7 +16,7 @@ namespace DigitalSignature
     {
         private static readonly string _rtpkcs11LibPath = Path.Combine(Environment.SystemDirectory, "rtpkcs11.dll");        
         private static readonly Pkcs11InteropFactories _factories = new Pkcs11InteropFactories();
-        private static readonly List<IObjectAttribute> certtificateFilter = new List<IObjectAttribute>
+        private static readonly List<IObjectAttribute> certificateFilter = new List<IObjectAttribute>
         {
             _factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE),
             _factories.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509)
@@ -133,7 +133,7 @@ namespace DigitalSignature
             }
         }
 
-        public List<X509Certificate2> GetCertificattes()
+        public List<X509Certificate2> GetCertificates()
         {
             var certificates = new List<X509Certificate2>();
             var slot = GetSlot();
@@ -141,7 +141,7 @@ namespace DigitalSignature
             {
                 using (var session = slot.OpenSession(SessionType.ReadOnly))
                 {
-                    var objectHandles = session.FindAllObjects(certtificateFilter);
+                    var objectHandles = session.FindAllObjects(certificateFilter);
                     foreach (var objectHandle in objectHandles)
                     {
                         byte[] certificateValue = session.GetAttributeValue(objectHandle, new List<CKA>() { CKA.CKA_VALUE })[0].GetValueAsByteArray();
@@ -164,8 +164,8 @@ namespace DigitalSignature
             using (var session = slot.OpenSession(SessionType.ReadOnly))
             {
                 Login(session);
-                UnicodeEncoding _encoder = new UnicodeEncoding();
-                byte[] item = _encoder.GetBytes("test data");
+                UnicodeEncoding encoder = new UnicodeEncoding();
+                byte[] item = encoder.GetBytes("test data");
                 var mechanism = _factories.MechanismFactory.Create(CKM.CKM_RSA_PKCS);
                 var sha = SHA256.Create();
                 var objects = session.FindAllObjects(privateKeyFilter);
