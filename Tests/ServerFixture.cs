@@ -147,14 +147,14 @@ namespace Tests
         }
 
         /// <summary>
-        /// The verify job for the signature of the data (text or dataBase64, signType, signDate) with the certificate.
+        /// The verify job for the signature of the data (text or dataBase64, signType, signDate) with the certificate, or with none.
         /// </summary>
         public bool Verify(X509Certificate2 certificate, string signature, object data)
         {
             var request = JObject.FromObject(data);
             request["type"] = "verify";
             request["signature"] = signature;
-            request["certificateRawData"] = Convert.ToBase64String(certificate.RawData);
+            request["certificateRawData"] = certificate == null ? null : Convert.ToBase64String(certificate.RawData);
             return Call(request).Value<bool>();
         }
 

@@ -70,10 +70,10 @@ namespace Tests
             Assert.True(Verify(signature, new { text = "text", signType = "cms" }));
             Assert.False(_server.Verify(_server.TokenCertificate, signature, new { text = "text", signType = "cms" }));
 
-            Assert.True(_server.Call(new { type = "verify", signature, certificateRawData = (string)null, text = "text", signType = "cms" }).Value<bool>());
+            Assert.True(_server.Verify(null, signature, new { text = "text", signType = "cms" }));
             var data = Convert.ToBase64String(Encoding.Unicode.GetBytes("text"));
             var signDate = DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss");
-            Assert.True(_server.Call(new { type = "verify", signature, certificateRawData = (string)null, dataBase64 = data, signType = "cms", signDate }).Value<bool>());
+            Assert.True(_server.Verify(null, signature, new { dataBase64 = data, signType = "cms", signDate }));
         }
 
         [Fact]
